@@ -11,7 +11,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using ValvoTix;
 using ValvoTix.Data;
-using ValvoTix.Enums;
 using ValvoTix.Hubs;
 using System.Net;
 using System.Net.Http.Json;

@@ -1,4 +1,3 @@
-using ValvoTix.Enums;
 using System;
 
 namespace ValvoTix
