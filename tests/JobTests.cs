@@ -26,12 +26,13 @@ namespace BackEnd.Tests
         {
             _factory = factory;
             _ = _factory.Services;
+            WaitForListener().GetAwaiter().GetResult();
         }
 
         [Fact]
         public async Task Status_AnswersOverHttpAndWebSocket()
         {
-            var response = await GetWhenListening("/status");
+            var response = await _http.GetAsync("/status");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("ValvoTix is running...", await response.Content.ReadAsStringAsync());
 
@@ -48,7 +49,7 @@ namespace BackEnd.Tests
             printer.Start();
             var port = ((IPEndPoint)printer.LocalEndpoint).Port;
 
-            Assert.Equal(HttpStatusCode.OK, (await GetWhenListening($"/printer?=127.0.0.1:{port}")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync($"/printer?=127.0.0.1:{port}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await _http.GetAsync("/printer")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await _http.GetAsync("/printer?=127.0.0.1:abc")).StatusCode);
 
@@ -62,7 +63,6 @@ namespace BackEnd.Tests
             var printer = new TcpListener(IPAddress.Loopback, 0);
             printer.Start();
             var port = ((IPEndPoint)printer.LocalEndpoint).Port;
-            await GetWhenListening("/status");
 
             using var socket = await Connect("/print");
             await Send(socket, $"{{\"ipAddress\":\"127.0.0.1\",\"port\":{port},\"printObject\":[\"first line\\n\",\"second line\"]}}");
@@ -85,7 +85,6 @@ namespace BackEnd.Tests
         [Fact]
         public async Task CallerId_GreetsEchoesAndPushesCalls()
         {
-            await GetWhenListening("/status");
             using var socket = await Connect("/callerid");
             Assert.Equal(200, (int)(await Receive(socket))["StatusCode"]!);
 
@@ -164,15 +163,16 @@ namespace BackEnd.Tests
             Assert.Contains("FOREIGN KEY ([CustomerId]) REFERENCES [Customers] ([Id])", script);
         }
 
-        // The HttpListener server starts beside the host, so the first request waits for it.
-        private async Task<HttpResponseMessage> GetWhenListening(string path)
+        // The HttpListener server starts beside the host, so each test first waits for it.
+        private async Task WaitForListener()
         {
             var deadline = DateTime.UtcNow + Wait;
             while (true)
             {
                 try
                 {
-                    return await _http.GetAsync(path);
+                    await _http.GetAsync("/status");
+                    return;
                 }
                 catch (HttpRequestException) when (DateTime.UtcNow < deadline)
                 {
