@@ -10,12 +10,7 @@ namespace Axcidv5callerid
 
     public class ICIDv5Events_OnCallerIDEvent
     {
-        public string phoneNumber;
-
-        public ICIDv5Events_OnCallerIDEvent(string phoneNumber)
-        {
-            this.phoneNumber = phoneNumber;
-        }
+        public string phoneNumber = "";
     }
 
     public class AxCIDv5 : Control, ISupportInitialize
