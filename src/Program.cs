@@ -25,12 +25,13 @@ builder.WebHost.ConfigureKestrel(serverOptions =>
 });
 
 builder.Configuration.AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
+var allowedOrigins = builder.Configuration.GetSection("AllowedOrigins").Get<string[]>() ?? Array.Empty<string>();
 builder.Services.AddSignalR();
 builder.Services.AddCors(options =>
 {
     options.AddPolicy("SignalRPolicy", policy =>
     {
-        policy.SetIsOriginAllowed(_ => true) // Tüm originlere izin
+        policy.WithOrigins(allowedOrigins)   // Yalnızca AllowedOrigins ayarındaki originlere izin
               .AllowAnyMethod()              // Tüm metodlara izin (GET, POST, vs.)
               .AllowAnyHeader()              // Tüm başlıklara izin
               .AllowCredentials();           // Kimlik bilgilerinin gönderilmesine izin
@@ -72,7 +73,8 @@ app.UseCors("SignalRPolicy");
 
 app.Use(async (context, next) =>
 {
-    context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+    // The CORS policy above names each other allowed origin in its own answer
+    context.Response.Headers.Add("Access-Control-Allow-Origin", allowedOrigins.FirstOrDefault() ?? string.Empty);
     context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
     context.Response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Authorization");
 
@@ -92,6 +94,13 @@ app.UseStaticFiles(new StaticFileOptions()
     FileProvider = new PhysicalFileProvider(wwwrootPath),
     RequestPath = ""
 });
+
+var webSocketOptions = new WebSocketOptions();
+foreach (var origin in allowedOrigins)
+{
+    webSocketOptions.AllowedOrigins.Add(origin);
+}
+app.UseWebSockets(webSocketOptions);
 
 app.MapHub<CallerIdHUB>("/hub/callerid");
 

@@ -40,6 +40,15 @@ namespace BackEnd.Tests
             var message = await Receive(socket);
             Assert.Equal(200, (int)message["StatusCode"]!);
             Assert.True((bool)message["IsSuccessful"]!);
+
+            // A handshake that fails leaves the listener serving.
+            using (var upgrade = new TcpClient("localhost", 5001))
+            {
+                var stream = upgrade.GetStream();
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("GET /status HTTP/1.1\r\nHost: localhost:5001\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n\r\n"));
+                await stream.ReadAsync(new byte[1024]).AsTask().WaitAsync(Wait);
+            }
+            Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync("/status")).StatusCode);
         }
 
         [Fact]
@@ -65,11 +74,12 @@ namespace BackEnd.Tests
             var port = ((IPEndPoint)printer.LocalEndpoint).Port;
 
             using var socket = await Connect("/print");
-            await Send(socket, $"{{\"ipAddress\":\"127.0.0.1\",\"port\":{port},\"printObject\":[\"first line\\n\",\"second line\"]}}");
+            var longLine = new string('x', 5000);
+            await Send(socket, $"{{\"ipAddress\":\"127.0.0.1\",\"port\":{port},\"printObject\":[\"first line\\n\",\"second line\",\"{longLine}\"]}}");
             using var cancel = new CancellationTokenSource(Wait);
             using var accepted = await printer.AcceptTcpClientAsync(cancel.Token);
             var printed = await new StreamReader(accepted.GetStream()).ReadToEndAsync(cancel.Token);
-            Assert.Equal("first line\nsecond line", printed);
+            Assert.Equal("first line\nsecond line" + longLine, printed);
             Assert.Equal(200, (int)(await Receive(socket))["StatusCode"]!);
 
             await Send(socket, "{not json");
@@ -93,6 +103,10 @@ namespace BackEnd.Tests
             Assert.Equal(200, (int)echoed["StatusCode"]!);
             Assert.Equal("05551234567", (string?)echoed["Data"]!["PhoneNumber"]);
 
+            var note = new string('n', 5000);
+            await Send(socket, $"{{\"PhoneNumber\":\"05551234567\",\"Note\":\"{note}\"}}");
+            Assert.Equal(note, (string?)(await Receive(socket))["Data"]!["Note"]);
+
             await Send(socket, "{not json");
             Assert.Equal(400, (int)(await Receive(socket))["StatusCode"]!);
 
@@ -104,6 +118,11 @@ namespace BackEnd.Tests
             var pushed = await Receive(socket);
             Assert.Equal("Incoming call detected", (string?)pushed["Message"]);
             Assert.Equal("02121234567", (string?)pushed["Data"]!["PhoneNumber"]);
+
+            // Pages of the allowed origins connect; others are refused.
+            using var allowed = await Connect("/callerid", "http://localhost:6061");
+            Assert.Equal(200, (int)(await Receive(allowed))["StatusCode"]!);
+            await Assert.ThrowsAsync<WebSocketException>(() => Connect("/callerid", "http://other.example"));
         }
 
         [Fact]
@@ -121,6 +140,12 @@ namespace BackEnd.Tests
 
             await sender.DisposeAsync();
             await receiver.DisposeAsync();
+
+            // A page of another origin is not granted the negotiation.
+            var negotiate = new HttpRequestMessage(HttpMethod.Post, "/hub/callerid/negotiate?negotiateVersion=1");
+            negotiate.Headers.Add("Origin", "http://other.example");
+            var negotiated = await _factory.CreateClient().SendAsync(negotiate);
+            Assert.DoesNotContain(negotiated.Headers.GetValues("Access-Control-Allow-Origin").Single(), new[] { "*", "http://other.example" });
         }
 
         [Fact]
@@ -132,7 +157,7 @@ namespace BackEnd.Tests
 
             var options = await client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/anything"));
             Assert.Equal(HttpStatusCode.OK, options.StatusCode);
-            Assert.Equal("*", options.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost:6061", options.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Contains("OPTIONS", options.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Contains("Content-Type", options.Headers.GetValues("Access-Control-Allow-Headers").Single());
         }
@@ -192,9 +217,13 @@ namespace BackEnd.Tests
                 .Build();
         }
 
-        private static async Task<ClientWebSocket> Connect(string path)
+        private static async Task<ClientWebSocket> Connect(string path, string? origin = null)
         {
             var socket = new ClientWebSocket();
+            if (origin != null)
+            {
+                socket.Options.SetRequestHeader("Origin", origin);
+            }
             using var cancel = new CancellationTokenSource(Wait);
             await socket.ConnectAsync(new Uri("ws://localhost:5001" + path), cancel.Token);
             return socket;
@@ -208,10 +237,17 @@ namespace BackEnd.Tests
 
         private static async Task<JObject> Receive(ClientWebSocket socket)
         {
+            using var message = new MemoryStream();
             var buffer = new byte[4096];
             using var cancel = new CancellationTokenSource(Wait);
-            var result = await socket.ReceiveAsync(buffer, cancel.Token);
-            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer, cancel.Token);
+                message.Write(buffer, 0, result.Count);
+            }
+            while (!result.EndOfMessage);
+            return JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
         }
     }
 }

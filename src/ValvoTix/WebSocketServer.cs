@@ -17,11 +17,13 @@ namespace ValvoTix
         private readonly ILogger<WebSocketServer> _logger;
         private readonly CidHardwareService.CidHardwareService _cidService;
         private readonly ConcurrentDictionary<string, WebSocket> _callerIdClients = new ConcurrentDictionary<string, WebSocket>();
+        private readonly string[] _allowedOrigins;
 
-        public WebSocketServer(ILogger<WebSocketServer> logger, CidHardwareService.CidHardwareService cidService)
+        public WebSocketServer(ILogger<WebSocketServer> logger, CidHardwareService.CidHardwareService cidService, IConfiguration configuration)
         {
             _logger = logger;
             _cidService = cidService;
+            _allowedOrigins = configuration.GetSection("AllowedOrigins").Get<string[]>() ?? Array.Empty<string>();
             _server = new HttpListener();
             _server.Prefixes.Add("http://localhost:5001/print/");
             _server.Prefixes.Add("http://localhost:5001/printer/");
@@ -80,41 +82,61 @@ namespace ValvoTix
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
-                    var context = await _server.GetContextAsync();
-                    var endpointPath = context.Request.Url!.AbsolutePath.ToEndpointPath();
-
-                    if (context.Request.IsWebSocketRequest)
+                    var context = await _server.GetContextAsync().WaitAsync(stoppingToken);
+                    try
                     {
-                        var httpContext = await context.AcceptWebSocketAsync(null);
-                        _logger.LogInformation($"WebSocket connection accepted at {endpointPath}");
+                        var endpointPath = context.Request.Url!.AbsolutePath.ToEndpointPath();
 
-                        switch (endpointPath)
+                        if (context.Request.IsWebSocketRequest)
                         {
-                            case EndpointPath.Print:
-                                _ = HandlePrintWebSocketConnection(httpContext.WebSocket, stoppingToken);
-                                break;
+                            var origin = context.Request.Headers["Origin"];
+                            if (origin != null && !_allowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
+                            {
+                                _logger.LogWarning($"WebSocket connection refused for origin {origin}");
+                                await SendHttpresponse(context, HttpStatusCode.Forbidden, "Origin not allowed.");
+                                continue;
+                            }
 
-                            case EndpointPath.Status:
-                                _ = HandleStatusWebSocketConnection(httpContext.WebSocket, stoppingToken);
-                                break;
+                            var httpContext = await context.AcceptWebSocketAsync(null);
+                            _logger.LogInformation($"WebSocket connection accepted at {endpointPath}");
 
-                            case EndpointPath.CallerID:
-                                _ = HandleCallerIdWebSocketConnection(httpContext.WebSocket, stoppingToken);
-                                break;
+                            switch (endpointPath)
+                            {
+                                case EndpointPath.Print:
+                                    _ = HandlePrintWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    break;
+
+                                case EndpointPath.Status:
+                                    _ = HandleStatusWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    break;
+
+                                case EndpointPath.CallerID:
+                                    _ = HandleCallerIdWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    break;
+                            }
+                        }
+                        else
+                        {
+                            switch (endpointPath)
+                            {
+                                case EndpointPath.Status:
+                                    await SendHttpresponse(context, HttpStatusCode.OK, "ValvoTix is running...", null);
+                                    break;
+
+                                case EndpointPath.Printer:
+                                    await HandlePrinterRequest(context);
+                                    break;
+
+                                default:
+                                    await SendHttpresponse(context, HttpStatusCode.NotFound, "Endpoint not found.");
+                                    break;
+                            }
                         }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        switch (endpointPath)
-                        {
-                            case EndpointPath.Status:
-                                await SendHttpresponse(context, HttpStatusCode.OK, "ValvoTix is running...", null);
-                                break;
-
-                            case EndpointPath.Printer:
-                                await HandlePrinterRequest(context);
-                                break;
-                        }
+                        _logger.LogError(ex, "Error handling request");
+                        context.Response.Abort();
                     }
                 }
             }
@@ -140,7 +162,7 @@ namespace ValvoTix
             {
                 while (webSocket.State == WebSocketState.Open && !stoppingToken.IsCancellationRequested)
                 {
-                    var result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), stoppingToken);
+                    var (result, message) = await ReceiveMessage(webSocket, buffer, stoppingToken);
 
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
@@ -149,7 +171,6 @@ namespace ValvoTix
                         break;
                     }
 
-                    var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
                     _logger.LogInformation($"/print Message received: {message}");
 
                     try
@@ -297,6 +318,21 @@ namespace ValvoTix
             }
         }
 
+        // A message larger than the buffer comes in several parts
+        private static async Task<(WebSocketReceiveResult, string)> ReceiveMessage(WebSocket webSocket, byte[] buffer, CancellationToken stoppingToken)
+        {
+            using var messageStream = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), stoppingToken);
+                messageStream.Write(buffer, 0, result.Count);
+            }
+            while (!result.EndOfMessage);
+
+            return (result, Encoding.UTF8.GetString(messageStream.ToArray()));
+        }
+
         private async Task SendWebSocketResponse<T>(WebSocket webSocket, ResponseMessage<T> response, CancellationToken stoppingToken)
         {
             var responseJson = JsonConvert.SerializeObject(response);
@@ -332,7 +368,7 @@ namespace ValvoTix
 
                 while (webSocket.State == WebSocketState.Open && !stoppingToken.IsCancellationRequested)
                 {
-                    var result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), stoppingToken);
+                    var (result, message) = await ReceiveMessage(webSocket, buffer, stoppingToken);
 
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
@@ -341,7 +377,6 @@ namespace ValvoTix
                         break;
                     }
 
-                    var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
                     _logger.LogInformation($"/callerid Message received from {clientId}: {message}");
 
                     try
