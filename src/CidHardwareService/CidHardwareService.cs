@@ -65,9 +65,7 @@ namespace CidHardwareService
                 ?? "https://cloud-transactionsapi.pos-vendor.example/transactions/v1/integrations/caller-id";
 
             // Initialize HTTP client
-            var handler = new HttpClientHandler();
-
-            _httpClient = new HttpClient(handler);
+            _httpClient = new HttpClient(new HttpClientHandler());
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -46,8 +46,7 @@ namespace ValvoTix
             };
 
             // Create message
-            var callerDetails = callerData;
-            var response = ResponseMessage<Models.CallerIdData>.Success(200, "Incoming call detected", callerDetails);
+            var response = ResponseMessage<Models.CallerIdData>.Success(200, "Incoming call detected", callerData);
 
             // Send to all connected caller ID clients
             foreach (var clientPair in _callerIdClients)
