@@ -96,21 +96,21 @@ namespace ValvoTix
                                 continue;
                             }
 
-                            var httpContext = await context.AcceptWebSocketAsync(null);
+                            var webSocketContext = await context.AcceptWebSocketAsync(null);
                             _logger.LogInformation($"WebSocket connection accepted at {endpointPath}");
 
                             switch (endpointPath)
                             {
                                 case EndpointPath.Print:
-                                    _ = HandlePrintWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    _ = HandlePrintWebSocketConnection(webSocketContext.WebSocket, stoppingToken);
                                     break;
 
                                 case EndpointPath.Status:
-                                    _ = HandleStatusWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    _ = HandleStatusWebSocketConnection(webSocketContext.WebSocket, stoppingToken);
                                     break;
 
                                 case EndpointPath.CallerID:
-                                    _ = HandleCallerIdWebSocketConnection(httpContext.WebSocket, stoppingToken);
+                                    _ = HandleCallerIdWebSocketConnection(webSocketContext.WebSocket, stoppingToken);
                                     break;
                             }
                         }
